@@ -178,8 +178,7 @@ namespace ShinyShoe.Loading
     {
         public enum DisplayStyle
         {
-            FullScreen,
-            Overlay
+            FullScreen
         }
 
         private static readonly List<LoadingTask> Tasks = new List<LoadingTask>();
