@@ -334,10 +334,10 @@ namespace Reminiscence
                 return true;
             }
 
-            // The on-flame notice is shown again on every poll while the process runs.
+            // The extraction notice is shown again on every poll while the process runs.
             if (_process != null && !_process.HasExited)
             {
-                StatusNotices.ShowOnFlame();
+                StatusNotices.ShowExtraction();
                 return false;
             }
 

@@ -18,17 +18,12 @@ namespace Reminiscence
         /// </summary>
         private static bool _watching;
 
+        /// <summary>
+        /// Also called on each loading-screen poll, so the notice comes back if anything cleared it.
+        /// </summary>
         public static void ShowExtraction()
         {
             View().Text = ExtractionText;
-        }
-
-        /// <summary>
-        /// Called on each loading-screen poll, so the notice comes back if anything cleared it.
-        /// </summary>
-        public static void ShowOnFlame()
-        {
-            ShowExtraction();
         }
 
         public static void HideExtraction()
