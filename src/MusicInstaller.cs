@@ -323,7 +323,7 @@ namespace Reminiscence
             // The task polls ExtractionFinished until it returns true. The arguments follow the
             // constructor order of LoadWaitPredicateTask.
             object task = Activator.CreateInstance(taskType, new object[] { (Func<bool>)ExtractionFinished, Enum.Parse(styleType, "FullScreen"), null });
-            addTask.Invoke(null, new[] { task, (object)true });
+            addTask.Invoke(null, new[] { task, true });
             Plugin.LogSource.LogInfo("Holding the loading screen until MT1 music is extracted.");
         }
 
