@@ -7,7 +7,7 @@ using Xunit;
 namespace Reminiscence.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on, in process: the MT1 lookup, the cache manifest and WAV reading.
+    /// The rules the music install rests on, in process: the MT1 lookup, the cache manifest and WAV reading.
     /// </summary>
     public class RulesTests : IDisposable
     {
