@@ -1,7 +1,7 @@
 // Stand-in for the MT1 music extractor. The real one reads MT1's packed game assets; this one reads
 // the stand-in install's music, kept as 16-bit PCM WAV layers named MonsterTrain_Data/Music/
-// <musicId>.<layer>.wav, and writes the cache that the plug-in reads: each layer as 16-bit PCM WAV
-// and manifest.json. A piece with a "high" layer is a field piece, any other a boss piece.
+// <musicId>.<layer>.wav, and writes the cache that the plug-in reads: a copy of each layer and
+// manifest.json. A piece with a "high" layer is a field piece, any other a boss piece.
 // Usage: ReminiscenceExtract.exe --mt1 <folder> --out <folder>
 using System;
 using System.Collections.Generic;
@@ -71,7 +71,7 @@ internal static class Program
                     return 3;
                 }
 
-                WritePcm16(Path.Combine(output, file), channels, rate, data);
+                File.Copy(source, Path.Combine(output, file), true);
                 layers.Add(string.Format("{{\"id\": {0}, \"file\": {1}, \"sampleRate\": {2}, \"channels\": {3}, \"samples\": {4}}}",
                     Quote(layer), Quote(file), rate, channels, data.Length / 2 / channels));
             }
@@ -120,26 +120,6 @@ internal static class Program
         }
 
         return false;
-    }
-
-    private static void WritePcm16(string path, int channels, int rate, byte[] data)
-    {
-        using (var writer = new BinaryWriter(File.Create(path)))
-        {
-            writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-            writer.Write(36 + data.Length);
-            writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)channels);
-            writer.Write(rate);
-            writer.Write(rate * channels * 2);
-            writer.Write((short)(channels * 2));
-            writer.Write((short)16);
-            writer.Write(Encoding.ASCII.GetBytes("data"));
-            writer.Write(data.Length);
-            writer.Write(data);
-        }
     }
 
     private static string Quote(string value)
