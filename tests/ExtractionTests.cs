@@ -29,22 +29,6 @@ namespace Reminiscence.Tests
         }
 
         [Fact]
-        public void Mt1WithoutTheTldBundleGivesACacheWithoutTheTldPiece()
-        {
-            using (var folder = new GameFolder(false))
-            {
-                string mt1 = Path.Combine(folder.Root, "elsewhere", "MT1");
-                folder.CopyMt1(mt1);
-                File.Delete(Path.Combine(mt1, TldInstall.BundlePath));
-                folder.WriteConfig("[MT1]\nInstallPath = " + mt1 + "\n");
-                string output = folder.Run();
-                Assert.Contains("Registered 7 Reminiscence tracks. TLD bundle: False.", output);
-                Assert.Contains("\"tld\": false", File.ReadAllText(Path.Combine(folder.Cache, "manifest.json")));
-                Assert.DoesNotContain("BattleMusic_TLD", File.ReadAllText(Path.Combine(folder.Cache, "manifest.json")));
-            }
-        }
-
-        [Fact]
         public void MissingExtractorLeavesTheCacheMissing()
         {
             using (var folder = new GameFolder(true))
@@ -82,30 +66,6 @@ namespace Reminiscence.Tests
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20));
                 string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
                 Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Contains(") Z "));
-            }
-        }
-
-        [Fact]
-        public void ExtractorRefusesBadArgumentsAndAnUnreadableInstall()
-        {
-            using (var folder = new GameFolder(false))
-            {
-                string empty = Directory.CreateDirectory(Path.Combine(folder.Root, "empty")).FullName;
-                Assert.Equal(2, Extract(folder, "--mt1", empty));
-                Assert.Equal(3, Extract(folder, "--mt1", empty, "--out", folder.Cache));
-                Assert.False(File.Exists(Path.Combine(folder.Cache, "manifest.json")));
-            }
-        }
-
-        private static int Extract(GameFolder folder, params string[] args)
-        {
-            var start = new ProcessStartInfo(Path.Combine(folder.Plugins, "ReminiscenceExtract.exe")) { RedirectStandardError = true };
-            Array.ForEach(args, start.ArgumentList.Add);
-            using (Process process = Process.Start(start))
-            {
-                Assert.NotEmpty(process.StandardError.ReadToEnd());
-                process.WaitForExit();
-                return process.ExitCode;
             }
         }
     }

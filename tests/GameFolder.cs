@@ -38,7 +38,7 @@ namespace Reminiscence.Tests
         public string Cache => Path.Combine(Plugins, "reminiscence-music");
         public string Mt1 => Path.Combine(Root, "Monster Train");
 
-        public void CopyMt1(string to)
+        private void CopyMt1(string to)
         {
             string from = Path.Combine(ExampleDir, "Monster Train");
             foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
